@@ -35,7 +35,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 2, 2, ref argsOut, ref optsOut);
+                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 2, 2, out argsOut, out optsOut);
                             // The process exits here when parsing fails, so argsOut and optsOut
                             // are set before they are used below.
                             if (!b) PrintUsageAndQuit();
@@ -114,7 +114,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new string[0], 2, 2, ref argsOut, ref optsOut);
+                            bool b = Util.ParseCommandLine(args, 1, new string[0], 2, 2, out argsOut, out optsOut);
                             if (!b) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
@@ -143,7 +143,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, ref argsOut, ref optsOut);
+                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut);
                             if (!b) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
@@ -176,7 +176,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, ref argsOut, ref optsOut);
+                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut);
                             if (!b) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
@@ -217,7 +217,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new string[0], 1, 1, ref argsOut, ref optsOut);
+                            bool b = Util.ParseCommandLine(args, 1, new string[0], 1, 1, out argsOut, out optsOut);
                             if (!b) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
