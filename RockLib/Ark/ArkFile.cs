@@ -109,13 +109,14 @@ namespace RockLib.Ark
 			ArkFileEntries written = new ArkFileEntries();
 			for (int part = 0; part < partCount; part++)
 			{
+				long partStart = sizes.Sum();
 				using (FileStream output = File.Create(target.GetPartPath(part) + ".tmp"))
 				{
 					foreach (Tuple<AbstractEntry, int> item in plan.Where(item => squish || item.Item2 == part))
 					{
-						long offset = sizes.Sum() + output.Position;
+						long offset = output.Position;
 						using (Stream input = item.Item1.OpenReadStream()) input.CopyTo(output);
-						written.Add(new ArkFileEntry(target, item.Item1.DirectoryName, item.Item1.FileName, offset, sizes.Sum() + output.Position - offset));
+						written.Add(new ArkFileEntry(target, item.Item1.DirectoryName, item.Item1.FileName, partStart + offset, output.Position - offset));
 					}
 					sizes.Add(output.Length);
 				}
