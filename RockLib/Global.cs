@@ -33,7 +33,7 @@ namespace RockLib
 		/// </summary>
 		public static string VersionText()
 		{
-			AssemblyName name = (Assembly.GetEntryAssembly() ?? typeof(Global).Assembly).GetName();
+			AssemblyName name = Assembly.GetEntryAssembly().GetName();
 			return $"{name.Name} {name.Version}";
 		}
 

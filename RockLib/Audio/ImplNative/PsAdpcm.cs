@@ -38,6 +38,8 @@ namespace RockLib.Audio.ImplNative
 			long bestError = long.MaxValue;
 			for (int filter = 0; filter < 5; filter++)
 			{
+				// The largest residual, predicted from the samples themselves, gives the finest
+				// shift that holds it; that shift and the next coarser one are tried.
 				int largest = 0;
 				for (int i = 0; i < 28; i++)
 				{
