@@ -43,9 +43,9 @@ namespace RockLib.Midi
 			int position = 8 + ReadInt32(data, 4);
 			for (int i = data[10] << 8 | data[11]; i > 0; i--)
 			{
-				if (position + 8 > data.Length || Encoding.ASCII.GetString(data, position, 4) != "MTrk" || position + 8 + ReadInt32(data, position + 4) > data.Length)
+				int length = position + 8 <= data.Length ? ReadInt32(data, position + 4) : -1;
+				if (length < 0 || Encoding.ASCII.GetString(data, position, 4) != "MTrk" || position + 8 + length > data.Length)
 					throw new InvalidDataException($"Bad track chunk at offset {position}");
-				int length = ReadInt32(data, position + 4);
 				Tracks.Add(new MidiTrack(data, position + 8, position + 8 + length, TicksPerQuarterNote));
 				position += 8 + length;
 			}
