@@ -218,9 +218,10 @@ namespace RockArk
 			}
 			catch (Exception ex)
 			{
-				// Every failure ends up here and is reported through the event handler, so the
-				// process does not exit with an error code because of an exception.
+				// Every failure ends up here and is reported through the event handler, and the
+				// process exits with code 1 so that callers can see it failed.
 				Global.EventHandler.Error("Unhandled error", ex);
+				Environment.ExitCode = 1;
 			}
 		}
 

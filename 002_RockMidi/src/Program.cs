@@ -293,9 +293,9 @@ namespace RockMidi
             catch (Exception ex)
             {
                 // Any failure, such as a missing file or a bad MIDI file, is reported here instead
-                // of crashing. The exit code is still 0 in that case, unlike the exit code 1 from
-                // a usage error.
+                // of crashing. The exit code is 1 in that case, as for a usage error.
                 Global.EventHandler.Error("Unhandled error", ex);
+                Environment.ExitCode = 1;
             }
         }
 

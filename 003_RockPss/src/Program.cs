@@ -52,7 +52,7 @@ namespace RockPss {
 								Global.EventHandler.Warn(string.Format("Audio file {0} has a length of {1}, more than will fit in the PSS file ({2} maximum)", audioFile.Name, audioFile.Length, maxAudioLength));
 						}
 
-						reader.InjectAudioFromStream(File.OpenRead(parts[1]));
+						using(Stream audioStream = File.OpenRead(parts[1])) reader.InjectAudioFromStream(audioStream);
 						break;
 
 					default:
@@ -65,6 +65,7 @@ namespace RockPss {
 
 			} catch(Exception ex) {
 				Global.EventHandler.Error("Unhandled error", ex);
+				Environment.ExitCode = 1;
 			}
 		}
 
