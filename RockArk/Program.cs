@@ -242,7 +242,7 @@ namespace RockArk
 			// The stream is rewound so the archive writer reads the converted data from the start
 			// rather than from the end.
 			ms.Seek(0, SeekOrigin.Begin);
-			length = (uint)ms.Length;
+			length = ms.Length;
 			stream = ms;
 		}
 		public static void GetConvertedVgsStream(DelegateEntry entry, object userData, out Stream stream, out long length)
@@ -289,7 +289,7 @@ namespace RockArk
 			// The stream is rewound so the archive writer reads the converted data from the start
 			// rather than from the end.
 			ms.Seek(0, SeekOrigin.Begin);
-			length = (uint)ms.Length;
+			length = ms.Length;
 			stream = ms; 
 		}
 
