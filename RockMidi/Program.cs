@@ -35,10 +35,9 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 2, 2, out argsOut, out optsOut);
                             // The process exits here when parsing fails, so argsOut and optsOut
                             // are set before they are used below.
-                            if (!b) PrintUsageAndQuit();
+                            if (!Util.ParseCommandLine(args, 1, new[] { "track" }, 2, 2, out argsOut, out optsOut)) PrintUsageAndQuit();
 
                             MidiFile leftFile = MidiFile.ReadFromFile(argsOut[0]);
                             MidiFile rightFile = MidiFile.ReadFromFile(argsOut[1]);
@@ -114,8 +113,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new string[0], 2, 2, out argsOut, out optsOut);
-                            if (!b) PrintUsageAndQuit();
+                            if (!Util.ParseCommandLine(args, 1, new string[0], 2, 2, out argsOut, out optsOut)) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
                             // A file that already reports GH2 is not rewritten, and no output file
@@ -143,8 +141,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut);
-                            if (!b) PrintUsageAndQuit();
+                            if (!Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut)) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
                             List<MidiTrack> tracks;
@@ -176,8 +173,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut);
-                            if (!b) PrintUsageAndQuit();
+                            if (!Util.ParseCommandLine(args, 1, new[] { "track" }, 1, 1, out argsOut, out optsOut)) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
                             List<MidiTrack> tracks;
@@ -217,8 +213,7 @@ namespace RockMidi
                         {
                             List<string> argsOut = null;
                             Dictionary<string, string> optsOut = null;
-                            bool b = Util.ParseCommandLine(args, 1, new string[0], 1, 1, out argsOut, out optsOut);
-                            if (!b) PrintUsageAndQuit();
+                            if (!Util.ParseCommandLine(args, 1, new string[0], 1, 1, out argsOut, out optsOut)) PrintUsageAndQuit();
 
                             MidiFile midiFile = MidiFile.ReadFromFile(argsOut[0]);
                             // The fixed index 1 is the second track, which the usage text treats
